@@ -13,6 +13,7 @@ namespace Example1
             // without addressing it as part of a LXI environment
             // syntax: TCPIP::xxx.xxx.xxx.xxx::INSTR
             string myPathname = "TCPIP0::10.0.1.196::INSTR";
+            if (args.Length > 0) myPathname = args[0];
             MessageBasedSession mBSession = null;
             Session mySession = null;
             string response = null;

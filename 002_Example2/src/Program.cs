@@ -10,6 +10,7 @@ namespace Example2
         static void Main(string[] args)
         {
             string resource = "TCPIP0::10.0.1.196::INSTR";
+            if (args.Length > 0) resource = args[0];
             MessageBasedSession mbSession = null;
             Session mySession = null;
 

@@ -12,6 +12,7 @@ namespace Example4
         private static void Main(string[] args)
         {
             string resourceName = @"TCPIP0::10.0.1.196::INSTR";
+            if (args.Length > 0) resourceName = args[0];
             MessageBasedSession mbSession = null;
             Session session = null;
             string nativeBuffer = null;

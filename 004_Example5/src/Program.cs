@@ -10,6 +10,7 @@ namespace Example5
         {
             // Retrieves native mag-phase data for an eight point sweep and writes them to a file
             string instrumentAddress = "TCPIP0::10.0.1.196::INSTR";
+            if (args.Length > 0) instrumentAddress = args[0];
             MessageBasedSession mbSession = null;
             Session session = null;
             double[] magPhase = null;

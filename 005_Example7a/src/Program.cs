@@ -9,6 +9,7 @@ namespace Example7a
         static void Main(string[] args)
         {
             string resourceString = "TCPIP0::10.0.1.196::INSTR";
+            if (args.Length > 0) resourceString = args[0];
 
             MessageBasedSession mbSession = null;
 

@@ -11,6 +11,7 @@ namespace Example3
         static void Main(string[] args)
         {
             string resourceName = "TCPIP0::10.0.1.196::INSTR";
+            if (args.Length > 0) resourceName = args[0];
             MessageBasedSession mbSession = null;
             Session mbSesFull = null;
             string str = null;
