@@ -22,9 +22,7 @@ namespace NationalInstruments.VisaNS
     {
         None = 0,
         ErrorQueueNotEmpty = 0x04,
-        MessageAvailable = 0x10,
-        EventStatus = 0x20,
-        RequestingService = 0x40
+        MessageAvailable = 0x10
     }
 
     public class ResourceManager
