@@ -17,7 +17,7 @@ namespace Examples.Tests
         private static readonly DirectoryInfo Output = new DirectoryInfo(AppContext.BaseDirectory);
         private static readonly string Root = Output.Parent.Parent.Parent.Parent.FullName;
 
-        private static Process Start(string folder, string name, string argument, string workingDirectory)
+        private static Process Start(string folder, string name, string workingDirectory, params string[] arguments)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {
@@ -26,14 +26,18 @@ namespace Examples.Tests
                 RedirectStandardOutput = true
             };
             start.ArgumentList.Add(Path.Combine(Root, folder, "bin", Output.Parent.Name, "net10.0", name + ".dll"));
-            start.ArgumentList.Add(argument);
+            foreach (string argument in arguments)
+            {
+                start.ArgumentList.Add(argument);
+            }
             Process process = Process.Start(start);
             process.StandardInput.Close();
             return process;
         }
 
         // Runs the example in an empty folder of its own, under the tests' output, and returns what it printed and that folder.
-        private static (string Printed, string Folder) Run(string folder, string name, int host, bool withInstrument = true)
+        // The instrument lacks the commands named in lacking.
+        private static (string Printed, string Folder) Run(string folder, string name, int host, bool withInstrument = true, params string[] lacking)
         {
             string address = "127.0.0." + host;
             string workingDirectory = Path.Combine(Output.FullName, "run" + host);
@@ -42,14 +46,14 @@ namespace Examples.Tests
                 Directory.Delete(workingDirectory, true);
             }
             Directory.CreateDirectory(workingDirectory);
-            Process instrument = withInstrument ? Start("stubs/VnaSim", "VnaSim", address, workingDirectory) : null;
+            Process instrument = withInstrument ? Start("stubs/VnaSim", "VnaSim", workingDirectory, [address, .. lacking]) : null;
             try
             {
                 if (instrument != null)
                 {
                     Assert.StartsWith("VnaSim listening on " + address, instrument.StandardOutput.ReadLine());
                 }
-                Process example = Start(folder, name, "TCPIP0::" + address + "::INSTR", workingDirectory);
+                Process example = Start(folder, name, workingDirectory, "TCPIP0::" + address + "::INSTR");
                 var printed = example.StandardOutput.ReadToEndAsync();
                 bool ended = example.WaitForExit(60000);
                 if (!ended)
@@ -93,6 +97,11 @@ namespace Examples.Tests
             string[] list = Lines(Run("006_Example3", "Example3", 4).Folder, "List.txt");
             Assert.Contains("LIST", list);
             Assert.Contains("OFD", list);
+
+            (string printed, string folder) = Run("006_Example3", "Example3", 9, true, "LIST");
+            Assert.Contains("Error Queue: undefined command LIST", printed);
+            Assert.DoesNotContain("Something didn't work!!", printed);
+            Assert.False(File.Exists(Path.Combine(folder, "List.txt")));
         }
 
         [Fact]
@@ -124,6 +133,11 @@ namespace Examples.Tests
             Assert.Equal("BM", System.Text.Encoding.ASCII.GetString(bitmap, 0, 2));
             Assert.Equal(bitmap.Length, BitConverter.ToInt32(bitmap, 2));
             Assert.True(bitmap.Skip(54).Distinct().Count() > 1, "the screen is one colour throughout");
+
+            (string printed, string folder) = Run("005_Example7a", "Example7a", 10, true, "OBMP");
+            Assert.Contains("Error Queue: undefined command OBMP", printed);
+            Assert.DoesNotContain("Something didn't work!!", printed);
+            Assert.False(File.Exists(Path.Combine(folder, "VS.bmp")));
         }
 
         [Fact]

@@ -38,8 +38,6 @@ namespace Example1
 
                 // put the instrument back in local mode
                 mBSession.Write("RTL\n");
-                // make sure it closes
-                mBSession.Dispose();
             }
             // catch an error if there was a specific message-based session problem
             catch (VisaException e) 
@@ -55,6 +53,11 @@ namespace Example1
                 System.Console.WriteLine("Something didn't work!!");
                 System.Console.WriteLine(e.Message);
                 System.Console.WriteLine();
+            }
+            finally
+            {
+                // make sure it closes
+                mySession?.Dispose();
             }
             // This runs after success and after either handler, so the reply or error stays
             // readable before the console window closes.

@@ -51,11 +51,6 @@ namespace Example2
                 testStatus(mbSession);
                 
                 mbSession.Write("RTL\n"); //return to local
-
-                // This is reached only on success. If an exception is thrown, the session is left
-                // open.
-                mySession.Dispose();
-
             }
             catch (VisaException visaEx)
             {
@@ -66,6 +61,10 @@ namespace Example2
             {
                 Console.WriteLine("Something didn't work!!");
                 Console.WriteLine(ex.Message);
+            }
+            finally
+            {
+                mySession?.Dispose();
             }
 
             

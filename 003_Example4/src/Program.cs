@@ -43,31 +43,33 @@ namespace Example4
 
                 // The native response is split on newlines, the alternative-language one on
                 // commas.
-                nativeData = nativeBuffer.Split('\n');
+                nativeData = nativeBuffer?.Split('\n');
 
                 mbSession.Write("LANG LIGHT\n");
                 mbSession.Write("FMA;OFD\n");
                 lightningBuffer = testStatus_ReadArb(mbSession);
 
-                lightningData = lightningBuffer.Split(',');
+                lightningData = lightningBuffer?.Split(',');
 
-                StreamWriter outputFile = new StreamWriter("OFD.txt");
-                outputFile.WriteLine("Native Results");
-                foreach (string s in nativeData)
+                // After an error reply in either language there are no results to write.
+                if (nativeData != null && lightningData != null)
                 {
-                    outputFile.WriteLine(s);
+                    StreamWriter outputFile = new StreamWriter("OFD.txt");
+                    outputFile.WriteLine("Native Results");
+                    foreach (string s in nativeData)
+                    {
+                        outputFile.WriteLine(s);
+                    }
+                    outputFile.WriteLine("Lightning Results");
+                    foreach (string s in lightningData)
+                    {
+                        outputFile.WriteLine(s);
+                    }
+                    outputFile.Close();
                 }
-                outputFile.WriteLine("Lightning Results");
-                foreach (string s in lightningData)
-                {
-                    outputFile.WriteLine(s);
-                }
-                outputFile.Close();
 
                 // Returns the instrument to local control; skipped if anything above throws.
                 mbSession.Write("RTL\n");
-
-                mbSession.Dispose();
             }
             catch (VisaException VisaExcep)
             {
@@ -78,6 +80,10 @@ namespace Example4
             {
                 Console.WriteLine("Something didn't work!!");
                 Console.WriteLine(excep.Message);
+            }
+            finally
+            {
+                session?.Dispose();
             }
         }
 
@@ -107,7 +113,7 @@ namespace Example4
             }
 
             // Error takes precedence over data: if both bits are set the response is left unread
-            // and null is returned, which makes the caller's Split throw.
+            // and null is returned.
             if (((int)statusByte & sqrMask) != 0)
             {
                 queryOutput = mbSession.Query("OGE\n");

@@ -34,15 +34,16 @@ namespace Example5
                 mbSession.Write("TRS;WFS;HLD\n");
                 mbSession.Write("LSB;FMB;OFD\n");
                 magPhase = testStatus_ReadArbBinaryDouble(mbSession);
-                StreamWriter sw = new StreamWriter("OFD.txt");
-                sw.WriteLine("Native Results (Mag-Phase)");
-                // magPhase is null after an error reply, and this loop then throws, which the
-                // general catch reports.
-                foreach(double result in magPhase)
-                    sw.WriteLine(result);
-                sw.Close();
+                // magPhase is null after an error reply, and no file is written then.
+                if (magPhase != null)
+                {
+                    StreamWriter sw = new StreamWriter("OFD.txt");
+                    sw.WriteLine("Native Results (Mag-Phase)");
+                    foreach(double result in magPhase)
+                        sw.WriteLine(result);
+                    sw.Close();
+                }
                 mbSession.Write("RTL\n");
-                mbSession.Dispose();
             }
             catch (VisaException visaException)
             {
@@ -53,6 +54,10 @@ namespace Example5
             {
                 Console.WriteLine("Something didn't work!!");
                 Console.WriteLine(exception.Message);
+            }
+            finally
+            {
+                session?.Dispose();
             }
         }
 

@@ -49,21 +49,19 @@ namespace Example7a
                 resultArr = testStatus_ReadArbBinaryByte(mbSession);
 
                 //Now we have the binary data, use a binary writer to create the image file
-                BinaryWriter bw = new BinaryWriter(File.Open("VS.bmp", FileMode.Create));
-                bw.Write(resultArr);
-                bw.Close();
+                if (resultArr != null)
+                {
+                    BinaryWriter bw = new BinaryWriter(File.Open("VS.bmp", FileMode.Create));
+                    bw.Write(resultArr);
+                    bw.Close();
+                }
 
                 mbSession.Write("RTL\n");
-
-                // Explicitly dispose session
-                session.Dispose();
             }
             catch (VisaException viEx)
             {
                 //handle any exceptions that may have occured during this process
                 Console.WriteLine("Visa caught an error!!");
-                // If an exception is thrown before the Dispose call, the session is never
-                // disposed.
                 Console.WriteLine(viEx.Message);
             }
             catch (Exception ex)
@@ -71,6 +69,11 @@ namespace Example7a
                 //handle any exceptions that may have occured during this process
                 Console.WriteLine("Something didn't work!!");
                 Console.WriteLine(ex.Message);
+            }
+            finally
+            {
+                // Explicitly dispose session
+                session?.Dispose();
             }
         }
 

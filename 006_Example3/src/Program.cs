@@ -36,18 +36,21 @@ namespace Example3
 
                 str = testStatus_Read(mbSession);
 
-                // A trailing newline in the reply leaves an empty last element, which is written
-                // as a blank line.
-                subs = str.Split('\n');
-                StreamWriter sw = new StreamWriter("List.txt");
-                foreach (string line in subs)
+                // str is null after an error reply, and no listing is written then.
+                if (str != null)
                 {
-                    sw.WriteLine(line);
+                    // A trailing newline in the reply leaves an empty last element, which is written
+                    // as a blank line.
+                    subs = str.Split('\n');
+                    StreamWriter sw = new StreamWriter("List.txt");
+                    foreach (string line in subs)
+                    {
+                        sw.WriteLine(line);
+                    }
+                    sw.Close();
                 }
-                sw.Close();
 
                 mbSession.Write("RTL\n");
-                mbSesFull.Dispose();
             }
             catch (VisaException visaException)
             {
@@ -58,6 +61,10 @@ namespace Example3
             {
                 Console.WriteLine("Something didn't work!!");
                 Console.WriteLine(exp.Message);
+            }
+            finally
+            {
+                mbSesFull?.Dispose();
             }
             keepConsoleUp();
         }

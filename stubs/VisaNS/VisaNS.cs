@@ -141,6 +141,10 @@ namespace NationalInstruments.VisaNS
             {
                 Device(23, "destroy_link", new Xdr().Put(link));
             }
+            catch (VisaException)
+            {
+                // A link whose connection is lost went with it.
+            }
             finally
             {
                 client.Close();
@@ -168,7 +172,8 @@ namespace NationalInstruments.VisaNS
             {
                 return Rpc.Call(target.GetStream(), ++xid, program, version, procedure, arguments);
             }
-            catch (IOException e)
+            // A stream that failed before leaves the socket unconnected, and GetStream then throws.
+            catch (Exception e) when (e is IOException || e is InvalidOperationException)
             {
                 throw new VisaException(name + " failed: " + e.Message);
             }

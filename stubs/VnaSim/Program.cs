@@ -62,6 +62,11 @@ namespace VnaSim
         static void Main(string[] args)
         {
             IPAddress address = IPAddress.Parse(args.Length > 0 ? args[0] : "127.0.0.1");
+            // Any further arguments name commands this instrument lacks, as one without that option would.
+            for (int i = 1; i < args.Length; i++)
+            {
+                commands.Remove(args[i]);
+            }
             TcpListener portMapper = new TcpListener(address, 111);
             TcpListener core = new TcpListener(address, 0);
             portMapper.Start();
