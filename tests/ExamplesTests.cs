@@ -74,6 +74,15 @@ namespace Examples.Tests
             return File.ReadAllLines(Path.Combine(folder, file));
         }
 
+        // Against an instrument that lacks the command, the example prints the error queue, ends without a failure and writes no file.
+        private static void AssertTheErrorQueueAndNoFile(string folder, string name, int host, string command, string file)
+        {
+            (string printed, string workingDirectory) = Run(folder, name, host, true, command);
+            Assert.Contains("Error Queue: undefined command " + command, printed);
+            Assert.DoesNotContain("Something didn't work!!", printed);
+            Assert.False(File.Exists(Path.Combine(workingDirectory, file)));
+        }
+
         [Fact]
         public void Example1PrintsTheIdentity()
         {
@@ -97,11 +106,7 @@ namespace Examples.Tests
             string[] list = Lines(Run("006_Example3", "Example3", 4).Folder, "List.txt");
             Assert.Contains("LIST", list);
             Assert.Contains("OFD", list);
-
-            (string printed, string folder) = Run("006_Example3", "Example3", 9, true, "LIST");
-            Assert.Contains("Error Queue: undefined command LIST", printed);
-            Assert.DoesNotContain("Something didn't work!!", printed);
-            Assert.False(File.Exists(Path.Combine(folder, "List.txt")));
+            AssertTheErrorQueueAndNoFile("006_Example3", "Example3", 9, "LIST", "List.txt");
         }
 
         [Fact]
@@ -133,11 +138,7 @@ namespace Examples.Tests
             Assert.Equal("BM", System.Text.Encoding.ASCII.GetString(bitmap, 0, 2));
             Assert.Equal(bitmap.Length, BitConverter.ToInt32(bitmap, 2));
             Assert.True(bitmap.Skip(54).Distinct().Count() > 1, "the screen is one colour throughout");
-
-            (string printed, string folder) = Run("005_Example7a", "Example7a", 10, true, "OBMP");
-            Assert.Contains("Error Queue: undefined command OBMP", printed);
-            Assert.DoesNotContain("Something didn't work!!", printed);
-            Assert.False(File.Exists(Path.Combine(folder, "VS.bmp")));
+            AssertTheErrorQueueAndNoFile("005_Example7a", "Example7a", 10, "OBMP", "VS.bmp");
         }
 
         [Fact]
