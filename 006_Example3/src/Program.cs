@@ -13,14 +13,14 @@ namespace Example3
             string resourceName = "TCPIP0::10.0.1.196::INSTR";
             if (args.Length > 0) resourceName = args[0];
             MessageBasedSession mbSession = null;
-            Session mbSesFull = null;
+            Session session = null;
             string str = null;
             string[] subs = null;
 
             try
             {
-                mbSesFull = ResourceManager.GetLocalManager().Open(resourceName);
-                mbSession = (MessageBasedSession)mbSesFull;
+                session = ResourceManager.GetLocalManager().Open(resourceName);
+                mbSession = (MessageBasedSession)session;
                 mbSession.Timeout = 1000;
                 mbSession.TerminationCharacter = (byte)'\n';
                 // With the newline terminator off, a read ends on END rather than at each newline,
@@ -64,7 +64,7 @@ namespace Example3
             }
             finally
             {
-                mbSesFull?.Dispose();
+                session?.Dispose();
             }
             keepConsoleUp();
         }
@@ -81,36 +81,36 @@ namespace Example3
         }
         static string testStatus_Read(MessageBasedSession mbSession)
         {
-            int QFACT = 4;
-            int ESR = 16;
+            int ERR = 4;
+            int MAV = 16;
 
             StatusByteFlags stbReadByte = mbSession.ReadStatusByte();
-            string errMes = null;
+            string response = null;
             string err = null;
             // Polls every 10 ms with no upper bound, so this waits until the instrument sets one
             // of the two bits.
-            while (((int)stbReadByte & (QFACT + ESR)) == 0)
+            while (((int)stbReadByte & (ERR + MAV)) == 0)
             {
                 Thread.Sleep(10);
                 stbReadByte = mbSession.ReadStatusByte();
             }
-            // The QFACT bit is tested first, so if both bits are set the error path wins and no
+            // The ERR bit is tested first, so if both bits are set the error path wins and no
             // reply is read.
-            if (((int)stbReadByte & QFACT) != 0)
+            if (((int)stbReadByte & ERR) != 0)
             {
                 err = mbSession.Query("OGE\n");
                 Console.WriteLine("Error Queue: " + err);
             }
-            else if (((int)stbReadByte & ESR) != 0)
+            else if (((int)stbReadByte & MAV) != 0)
             {
-                errMes = mbSession.ReadString();
+                response = mbSession.ReadString();
             }
             // Clears status so the next status poll does not see the bits from this exchange.
             mbSession.Write("*CLS\n");
 
-            // This is null whenever the QFACT path was taken, so only the ESR path returns reply
+            // This is null whenever the ERR path was taken, so only the MAV path returns reply
             // text.
-            return errMes;
+            return response;
         }
     }
 }
