@@ -17,8 +17,8 @@ namespace Example2
             try
             {
 
-                ResourceManager rmSession =  ResourceManager.GetLocalManager();
-                mySession = rmSession.Open(resource);
+                ResourceManager resourceManager =  ResourceManager.GetLocalManager();
+                mySession = resourceManager.Open(resource);
                 mbSession = (MessageBasedSession ) mySession;
                 mbSession.Timeout = 1000;
                 // Reads do not stop on the line feed (10) because termination is disabled. With

@@ -94,7 +94,7 @@ namespace Example4
 
         private static string testStatus_ReadArb(MessageBasedSession mbSession)
         {
-            int sqrMask = 4;
+            int errMask = 4;
             int mavMask = 0x10;
             string responseString = null;
             string strippedString = null;
@@ -106,7 +106,7 @@ namespace Example4
             // Polls until bit 2 (0x04, error/event queue not empty) or bit 4 (0x10, message
             // available) of the status byte is set, sleeping 10 ms between reads; there is no
             // overall timeout, so a silent instrument blocks here forever.
-            while (((int)statusByte & (sqrMask | mavMask)) == 0)
+            while (((int)statusByte & (errMask | mavMask)) == 0)
             {
                 Thread.Sleep(10);
                 statusByte = mbSession.ReadStatusByte();
@@ -114,7 +114,7 @@ namespace Example4
 
             // Error takes precedence over data: if both bits are set the response is left unread
             // and null is returned.
-            if (((int)statusByte & sqrMask) != 0)
+            if (((int)statusByte & errMask) != 0)
             {
                 queryOutput = mbSession.Query("OGE\n");
                 Console.WriteLine("Error Queue: " + queryOutput);

@@ -64,7 +64,7 @@ namespace Example5
         // Waits until ready status, then reads any error data or sweep results
         private static double[] testStatus_ReadArbBinaryDouble(MessageBasedSession mbSession)
         {
-            int readMask = 4;       // 3rd bit, 00000100, error in queue
+            int errorMask = 4;      // 3rd bit, 00000100, error in queue
             int sweepMask = 16;     // 5th bit, 00010000, sweep complete
             byte[] arbData = null;
             double[] doubleData = null;
@@ -73,14 +73,14 @@ namespace Example5
             StatusByteFlags statusByte = mbSession.ReadStatusByte();
             // Polls until either the error-queue bit (4) or the sweep-complete bit (16) is set,
             // checking every 10 ms with no overall time limit.
-            while (((int)statusByte & (readMask + sweepMask)) == 0)
+            while (((int)statusByte & (errorMask + sweepMask)) == 0)
             {
                 System.Threading.Thread.Sleep(10);
                 statusByte = mbSession.ReadStatusByte();
             }
             // The error bit is tested first, so when both bits are set the error queue is read and
             // the sweep data is left unread, giving a null result.
-            if (((int)statusByte & readMask) != 0)
+            if (((int)statusByte & errorMask) != 0)
             {
                 errCode = mbSession.Query("OGE\n");
                 Console.WriteLine("Error Queue: " + errCode);
