@@ -141,29 +141,27 @@ namespace Example7a
             //Check if we have an arb string
             if (responseBytes[iCnt++] == '#')
             {
-                //Get the number of bytes that follow
+                //Get the number of digits in the byte count
                 string blockHeader = System.Text.Encoding.ASCII.GetString(responseBytes, iCnt++, 1);
-                // A header digit of 0 makes numByteTotal zero, and the int.Parse calls below then
-                // throw.
-                int numByteTotal = int.Parse(blockHeader);
+                // A header digit of 0 makes numDigits zero, and the int.Parse below then
+                // throws.
+                int numDigits = int.Parse(blockHeader);
 
                 //next get the ascii string length
-                string asciiSize = System.Text.Encoding.ASCII.GetString(responseBytes, iCnt, numByteTotal);
-                int numAscii = int.Parse(asciiSize);
+                string asciiSize = System.Text.Encoding.ASCII.GetString(responseBytes, iCnt, numDigits);
+                int numBytes = int.Parse(asciiSize);
 
                 // Create the actual destination array
-                int numDestRes = numAscii / 1;
-                resultArr = new byte[numDestRes];
+                resultArr = new byte[numBytes];
                 // Skip past the length digits so iCnt points at the first data byte. For "#3120"
                 // that is index 5.
-                iCnt += numByteTotal;
+                iCnt += numDigits;
 
                 //Have the byte array, use a memory stream to put the byte stream into a binary reader
-                MemoryStream memStream = new MemoryStream(responseBytes, iCnt, numAscii);
+                MemoryStream memStream = new MemoryStream(responseBytes, iCnt, numBytes);
                 BinaryReader brSource = new BinaryReader(memStream);
 
-                // Copies exactly numAscii bytes. numDestRes always equals numAscii.
-                for (int i = 0; i < numDestRes; i++)
+                for (int i = 0; i < numBytes; i++)
                 {
                     resultArr[i] = brSource.ReadByte();
                 }
