@@ -24,7 +24,7 @@ namespace Example5
                 // not end the read early.
                 mbSession.TerminationCharacterEnabled = false;
                 mbSession.SendEndEnabled = true;
-                // 5000 bytes is the default read chunk size, room for the eight-point block and
+                // A 5000-byte read buffer is room for the eight-point block and
                 // its header.
                 mbSession.DefaultBufferSize = 5000;
                 testClear(mbSession);
