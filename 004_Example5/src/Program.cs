@@ -24,8 +24,7 @@ namespace Example5
                 // not end the read early.
                 mbSession.TerminationCharacterEnabled = false;
                 mbSession.SendEndEnabled = true;
-                // A 5000-byte read buffer is room for the eight-point block and
-                // its header.
+                // A 5000-byte read buffer is room for the eight-point block and its header.
                 mbSession.DefaultBufferSize = 5000;
                 testClear(mbSession);
                 mbSession.Write("LANG NATIVE\n");
